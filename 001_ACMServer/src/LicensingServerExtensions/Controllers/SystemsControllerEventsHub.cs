@@ -1,0 +1,10 @@
+using Microsoft.AspNet.SignalR;
+using Microsoft.AspNet.SignalR.Hubs;
+
+namespace Calbevia.ACMServer.Controllers
+{
+    [HubName("SystemEvents")]
+    public class SystemsControllerEventsHub : Hub
+    {
+    }
+}

@@ -1,0 +1,38 @@
+using System.Diagnostics;
+using System.ComponentModel;
+using System.Windows;
+
+namespace VideoOS.ACMServer.TrayController
+{
+    public class ACMServiceDelegate
+    {
+        public static void StartService() {
+            RunServiceCommand("-startservice");
+        }
+
+        public static void RestartService() {
+            RunServiceCommand("-restartservice");
+        }
+
+        public static void StopService() {
+            RunServiceCommand("-stopservice");
+        }
+
+        static void RunServiceCommand(string command)
+        {
+            using (Process process = new Process())
+            {
+                string processName = Process.GetCurrentProcess().MainModule.FileName;
+                process.StartInfo.FileName = processName;
+                process.StartInfo.Arguments = command;
+                process.StartInfo.UseShellExecute = true;
+                process.StartInfo.Verb = "runas";
+                try
+                {
+                    process.Start();
+                }
+                catch(Win32Exception) { } // This occurs when the user chooses not to grant sufficient privileges by clicking no
+            }
+        }
+    }
+}

@@ -1,0 +1,59 @@
+using System;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+
+namespace VideoOS.ACMServer.TrayController
+{
+    static class Program
+    {
+        [STAThread]
+        static void Main(string[] args)
+        {
+            try
+            {
+                if (args.Length >= 1)
+                {
+                    var manager = new ACMServiceManager();
+                    switch (args[0].ToUpperInvariant())
+                    {
+                        case "-STARTSERVICE":
+                            manager.Start();
+                            break;
+                        case "-RESTARTSERVICE":
+                            manager.Restart();
+                            break;
+                        case "-STOPSERVICE":
+                            manager.Stop();
+                            break;
+                    }
+                }
+                else
+                {
+                    bool created;
+                    string appGuid = Assembly.GetExecutingAssembly().GetType().GUID.ToString();
+                    using (new Mutex(false, appGuid, out created))
+                    {
+                        if (!created)
+                            return;
+                        Application.EnableVisualStyles();
+                        Application.SetCompatibleTextRenderingDefault(false);
+                        try
+                        {
+                            Application.Run(new ViewManager());
+                        }
+                        catch (Exception ex)
+                        {
+                            MessageBox.Show(ex.Message, "Error");
+                        }
+
+                    }
+                }
+            }
+            catch (Exception e)
+            {
+                MessageBox.Show(e.Message, "Error");
+            }
+        }
+    }
+}
