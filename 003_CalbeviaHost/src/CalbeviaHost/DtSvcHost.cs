@@ -4,25 +4,18 @@ using System.Composition.Hosting;
 using System.ServiceProcess;
 using System.Collections.Generic;
 using System.ComponentModel;
-using VideoOS.Platform.SDK.UI;
 using System.Resources;
-using VideoOS.Platform.Messaging;
 
 using NLog;
-using VideoOS.Platform;
 using System.Windows.Forms.Design;
 using System.Collections;
 using System.Windows.Forms;
 using System.Windows.Forms.Design.Behavior;
 using System.Drawing.Design;
-using VideoOS.Platform.Data;
-using VideoOS.Platform.Login;
 using System.Composition;
 
 using Calbevia.Host.Settings;
-using Calbevia.Host.Services;
 using Calbevia.DotNet.WindowsServiceHost;
-using Calbevia.ShortProtocolService;
 
 using Calbevia.Host.Licensing;
 

@@ -1,6 +1,4 @@
 using System;
-using VideoOS.Platform;
-using VideoOS.Platform.SDK.Config;
 using System.IO;
 using System.Linq;
 using System.Collections.Generic;
@@ -9,7 +7,6 @@ using System.Composition.Hosting;
 using System.Composition.Convention;
 
 using NLog;
-using VideoOS.Platform.Login;
 using System.Security.Cryptography;
 
 using IntelliLock.Licensing;

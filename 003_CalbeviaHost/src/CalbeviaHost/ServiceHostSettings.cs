@@ -5,7 +5,6 @@ using System.IO;
 using System.Collections.Generic;
 using System.Diagnostics;
 
-using Calbevia.ShortProtocolService;
 
 using Calbevia.DotNet.Json;
 using Calbevia.DotNet.Json.Linq;
