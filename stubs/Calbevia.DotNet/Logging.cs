@@ -12,6 +12,7 @@ namespace Calbevia.DotNet.Logging
     /// </summary>
     public interface ILog
     {
+        bool IsDebugEnabled { get; }
         void Trace(string strFormat, params object[] aArgs);
         void Debug(string strFormat, params object[] aArgs);
         void Info(string strFormat, params object[] aArgs);
@@ -47,6 +48,7 @@ namespace Calbevia.DotNet.Logging
                 m_oLogger = oLogger;
             }
 
+            public bool IsDebugEnabled => m_oLogger.IsDebugEnabled;
             public void Trace(string strFormat, params object[] aArgs) => m_oLogger.Trace(strFormat, aArgs);
             public void Debug(string strFormat, params object[] aArgs) => m_oLogger.Debug(strFormat, aArgs);
             public void Info(string strFormat, params object[] aArgs) => m_oLogger.Info(strFormat, aArgs);

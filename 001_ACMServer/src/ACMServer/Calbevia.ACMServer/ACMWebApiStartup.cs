@@ -110,6 +110,7 @@ namespace Calbevia.ACMServer
             var webApiconfig = new HttpConfiguration();
 
             webApiconfig.Formatters.Remove(webApiconfig.Formatters.XmlFormatter);
+            webApiconfig.MessageHandlers.Add(new Calbevia.DotNet.WebApi.NLogApiUsageHandler());
 
             //Register Calbevia common exceptions
             WebApiExceptionConfig.RegisterExceptions(webApiconfig);

@@ -113,7 +113,7 @@ namespace Calbevia.ACMServer.Settings
             get
             {
                 string appDataFolder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-                string strPath = Path.Combine(appDataFolder, @"VideoOS\ServiceHost\Services\VideoOSACMServerService");
+                string strPath = Path.Combine(appDataFolder, "VideoOS", "ServiceHost", "Services", "VideoOSACMServerService");
                 if (!Directory.Exists(strPath))
                 {
                     Directory.CreateDirectory(strPath);

@@ -90,7 +90,7 @@ namespace Calbevia.ACMServer.Plugins
             {
                 if (m_aExport == null)
                 {
-                    m_aExport = ACMPluginFactories.Select(e => new Lazy<Export<IACMSPluginContainer>>(() => e.CreateExport()));
+                    m_aExport = ACMPluginFactories.Select(e => new Lazy<Export<IACMSPluginContainer>>(() => e.CreateExport())).ToList();
                 }
                 return m_aExport;
             }

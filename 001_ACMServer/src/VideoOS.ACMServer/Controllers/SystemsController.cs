@@ -11,7 +11,7 @@ using System.Reflection;
 using System.Threading.Tasks;
 using System.Web.Http;
 using System.Web.Http.Description;
-using VideoOSACMServer;
+using static Calbevia.ACMServer.VideoOSACMServer;
 
 namespace Calbevia.ACMServer.Controllers
 {

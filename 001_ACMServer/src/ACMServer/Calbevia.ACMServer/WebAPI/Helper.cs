@@ -1,5 +1,4 @@
 using Calbevia.ACMServer.Plugins;
-using Calbevia.ACMServer.Util;
 using Calbevia.DotNet.Logging;
 using System;
 using System.Collections.Generic;
