@@ -17,8 +17,8 @@ namespace VideoOS.ACMServer.TrayController
         {
             get
             {
-                var versionInfo = FileVersionInfo.GetVersionInfo(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData)
-                    + "\\VideoOS\\ServiceHost\\Services\\VideoOSACMServerService\\VideoOS.ACMServer.dll");
+                var versionInfo = FileVersionInfo.GetVersionInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
+                    "VideoOS", "ServiceHost", "Services", "VideoOSACMServerService", "VideoOS.ACMServer.dll"));
                 return versionInfo.FileVersion;
             }
         }

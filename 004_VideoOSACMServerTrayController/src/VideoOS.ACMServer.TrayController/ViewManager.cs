@@ -56,20 +56,20 @@ namespace VideoOS.ACMServer.TrayController
         {
             
             ProgramDataFolder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-            ACMServerLogsFolderPath = ProgramDataFolder  + "\\VideoOS\\ServiceHost\\logs";
+            ACMServerLogsFolderPath = Path.Combine(ProgramDataFolder, "VideoOS", "ServiceHost", "logs");
             allPluginNames.Clear();
             allPluginFolderPaths.Clear();
             allPluginMenuItems.Clear();
             String PluginName;
-            String[] allPlugins = Directory.GetDirectories(ProgramDataFolder + "\\VideoOS\\ServiceHost\\Services\\VideoOSACMServerService\\Plugins", "*AcmServerPlugin");
+            String[] allPlugins = Directory.GetDirectories(Path.Combine(ProgramDataFolder, "VideoOS", "ServiceHost", "Services", "VideoOSACMServerService", "Plugins"), "*AcmServerPlugin");
             foreach (string dirPath in allPlugins)
             {
                 PluginName= Path.GetFileName(dirPath);
                 
-                if (Directory.Exists(dirPath + "\\logs") && !allPluginNames.Contains(PluginName))
+                if (Directory.Exists(Path.Combine(dirPath, "logs")) && !allPluginNames.Contains(PluginName))
                 {
                     allPluginNames.Add(PluginName);
-                    String folderPath = dirPath + "\\logs";
+                    String folderPath = Path.Combine(dirPath, "logs");
                     allPluginFolderPaths.Add(folderPath);
                     PluginName = PluginName.Replace("AcmServerPlugin", "");
                     ToolStripMenuItem stripMenuItem = new ToolStripMenuItem("View " + PluginName + " logs");
@@ -189,7 +189,7 @@ namespace VideoOS.ACMServer.TrayController
             if (e.Button == MouseButtons.Left)
             {
                 var mi = typeof(NotifyIcon).GetMethod("ShowContextMenu", BindingFlags.Instance | BindingFlags.NonPublic);
-                mi.Invoke(_notifyIcon, null);
+                if (mi != null) mi.Invoke(_notifyIcon, null); else _notifyIcon.ContextMenuStrip.Show(Control.MousePosition);
             }
         }
 

@@ -22,7 +22,7 @@ namespace VideoOS.ACMServer.TrayController
         {
             using (Process process = new Process())
             {
-                string processName = Process.GetCurrentProcess().MainModule.FileName;
+                string processName = System.Reflection.Assembly.GetEntryAssembly().Location;
                 process.StartInfo.FileName = processName;
                 process.StartInfo.Arguments = command;
                 process.StartInfo.UseShellExecute = true;
