@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using Calbevia.DotNet.WindowsServiceHost;
 using Xunit;
 
@@ -87,6 +88,29 @@ namespace Calbevia.Tests
             finally
             {
                 File.Delete(strSettings);
+            }
+        }
+
+        [Fact]
+        public void ModuleNotSignedWithATrustedKeyIsNotLoaded()
+        {
+            var strFolder = Path.Combine(Melnera.HostFolder, "Services", "UntrustedService");
+            Directory.CreateDirectory(strFolder);
+            try
+            {
+                var oParameters = new System.CodeDom.Compiler.CompilerParameters(new[] { "System.dll", "System.ServiceProcess.dll", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Calbevia.DotNet.dll"), Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "System.Composition.AttributedModel.dll") }, Path.Combine(strFolder, "Untrusted.Service.dll"));
+                var oResults = new Microsoft.CSharp.CSharpCodeProvider().CompileAssemblyFromSource(oParameters,
+                    "[Calbevia.DotNet.WindowsServiceHost.WindowsServiceHostInfo(\"1.0.0.0\", \"Untrusted.Service\", \"Untrusted\", Calbevia.DotNet.WindowsServiceHost.WindowsServiceHostServiceStartMode.Manual, \"Untrusted\", new string[] { \"Untrusted\" })] public class UntrustedService : Calbevia.DotNet.WindowsServiceHost.WindowsServiceHostStartableBase { }");
+                Assert.False(oResults.Errors.HasErrors, string.Join("; ", oResults.Errors.Cast<System.CodeDom.Compiler.CompilerError>().Select(e => e.ErrorText)));
+
+                var strOutput = Melnera.Run("-c -l");
+
+                Assert.DoesNotContain("Untrusted", strOutput);
+                Assert.Contains("ERROR: Invalid service group Untrusted", Melnera.Run("-c -sg:Untrusted"));
+            }
+            finally
+            {
+                Directory.Delete(strFolder, true);
             }
         }
 
