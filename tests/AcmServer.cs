@@ -17,7 +17,20 @@ namespace Calbevia.Tests
     /// </summary>
     internal sealed class AcmServer : IDisposable
     {
-        public static string ModuleBuildFolder => Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "001_ACMServer", "bin", "Debug"));
+        public static string ModuleBuildFolder => Path.Combine(RepositoryFolder, "001_ACMServer", "bin", "Debug");
+
+        public static string RepositoryFolder
+        {
+            get
+            {
+                var oFolder = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+                while (!File.Exists(Path.Combine(oFolder.FullName, "VideoOSACMServer.slnx")))
+                {
+                    oFolder = oFolder.Parent;
+                }
+                return oFolder.FullName;
+            }
+        }
 
         public static string ServiceFolder => Path.Combine(Melnera.HostFolder, "Services", "VideoOSACMServerService");
 
