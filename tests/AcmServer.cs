@@ -5,7 +5,9 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Net.Sockets;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Threading.Tasks;
 using Calbevia.ACMServer;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -34,11 +36,16 @@ namespace Calbevia.Tests
 
         public static string ServiceFolder => Path.Combine(Melnera.HostFolder, "Services", "VideoOSACMServerService");
 
+        public static string DemoFolder => Path.Combine(ServiceFolder, "Plugins", "DemoAcmServerPlugin");
+
+        public const string DemoPluginId = "f8614c77-e537-4222-9a5a-55c2c99ef3c8";
+
         private readonly VideoOSACMServer m_oServer = new VideoOSACMServer();
 
         public AcmServer(string strScheme = "http", int nPort = 0)
         {
             BaseAddress = $"{strScheme}://localhost:{(nPort == 0 ? FreePort() : nPort)}";
+            Copy(Path.Combine(RepositoryFolder, "stubs", "DemoAcmServerPlugin", "bin", "Debug", "DemoAcmServerPlugin.dll"), DemoFolder);
             var oConsole = Console.Out;
             var oOutput = new StringWriter();
             Console.SetOut(oOutput);
@@ -67,11 +74,20 @@ namespace Calbevia.Tests
         /// </summary>
         public static void Deploy()
         {
-            Directory.CreateDirectory(ServiceFolder);
             foreach (var strFile in Directory.GetFiles(ModuleBuildFolder))
             {
-                File.Copy(strFile, Path.Combine(ServiceFolder, Path.GetFileName(strFile)), true);
+                Copy(strFile, ServiceFolder);
             }
+        }
+
+        /// <summary>
+        /// Copies a file to a folder as a new file: a loaded assembly that it replaces stays intact
+        /// </summary>
+        private static void Copy(string strFile, string strFolder)
+        {
+            var strTarget = Path.Combine(Directory.CreateDirectory(strFolder).FullName, Path.GetFileName(strFile));
+            File.Delete(strTarget);
+            File.Copy(strFile, strTarget);
         }
 
         public static int FreePort()
@@ -111,10 +127,110 @@ namespace Calbevia.Tests
             return JToken.Parse(oResponse.Content.ReadAsStringAsync().Result);
         }
 
+        public JToken Post(string strPath, string strToken, object oBody)
+        {
+            var oResponse = Send(HttpMethod.Post, strPath, strToken, oBody);
+            Assert.Equal(HttpStatusCode.OK, oResponse.StatusCode);
+            var strBody = oResponse.Content.ReadAsStringAsync().Result;
+            return strBody.Length == 0 ? null : JToken.Parse(strBody);
+        }
+
+        /// <summary>
+        /// Creates a demo system with its properties, as a client does
+        /// </summary>
+        public string CreateSystem(string strToken, string strDoors, string strSystemId = null)
+        {
+            var strId = (string)Post($"plugins/{DemoPluginId}/CreateSystem", strToken, strSystemId ?? Guid.NewGuid().ToString());
+            Post($"systems/{strId}/SetProperties", strToken, new[] { new { Key = "Doors", Value = strDoors }, new { Key = "UserName", Value = "operator" }, new { Key = "Password", Value = "secret" } });
+            return strId;
+        }
+
+        /// <summary>
+        /// Fetches a system's configuration and waits for it on the event hub
+        /// </summary>
+        public JObject FetchConfiguration(string strToken, string strSystemId, HubEvents oEvents)
+        {
+            Post($"systems/{strSystemId}/StartFetchConfiguration", strToken, new { RequestStart = DateTime.UtcNow });
+            JArray aArgs;
+            while ((aArgs = oEvents.Next("OnFetchConfigurationStatusChanged")) != null && aArgs[1]["Configuration"].Type == JTokenType.Null)
+            {
+            }
+            return (JObject)aArgs[1]["Configuration"];
+        }
+
+        /// <summary>
+        /// Creates a demo system and initializes it with its fetched configuration
+        /// </summary>
+        public string Init(string strToken, string strDoors, HubEvents oEvents)
+        {
+            var strId = CreateSystem(strToken, strDoors);
+            Post($"systems/{strId}/Init", strToken, FetchConfiguration(strToken, strId, oEvents));
+            return strId;
+        }
+
+        public HubEvents Listen() => new HubEvents(BaseAddress);
+
         public void Dispose()
         {
             Client.Dispose();
             m_oServer.OnStop();
+        }
+    }
+
+    /// <summary>
+    /// The messages of the SystemEvents hub, read from the module's event stream
+    /// </summary>
+    internal sealed class HubEvents : IDisposable
+    {
+        private readonly HttpClient m_oClient = new HttpClient();
+        private readonly BlockingCollection<JObject> m_aoMessages = new BlockingCollection<JObject>();
+
+        public HubEvents(string strBaseAddress)
+        {
+            var oResponse = m_oClient.GetAsync(strBaseAddress + "/ACMServer/signalr", HttpCompletionOption.ResponseHeadersRead).Result;
+            Assert.Equal("text/event-stream", oResponse.Content.Headers.ContentType.MediaType);
+            var oReader = new StreamReader(oResponse.Content.ReadAsStreamAsync().Result);
+            Assert.Equal(": connected", oReader.ReadLine());
+            Task.Run(() =>
+            {
+                try
+                {
+                    string strLine;
+                    while ((strLine = oReader.ReadLine()) != null)
+                    {
+                        if (strLine.StartsWith("data: "))
+                        {
+                            m_aoMessages.Add(JObject.Parse(strLine.Substring(6)));
+                        }
+                    }
+                }
+                catch (Exception)
+                {
+                    // the stream ends when the module stops
+                }
+            });
+        }
+
+        /// <summary>
+        /// The arguments of the next message of the method, skipping the others; null when none comes in time
+        /// </summary>
+        public JArray Next(string strMethod, int nTimeoutMilliseconds = 10000)
+        {
+            var oEnd = DateTime.UtcNow.AddMilliseconds(nTimeoutMilliseconds);
+            while (m_aoMessages.TryTake(out var oMessage, (int)Math.Max(0, (oEnd - DateTime.UtcNow).TotalMilliseconds)))
+            {
+                Assert.Equal("SystemEvents", (string)oMessage["H"]);
+                if ((string)oMessage["M"] == strMethod)
+                {
+                    return (JArray)oMessage["A"];
+                }
+            }
+            return null;
+        }
+
+        public void Dispose()
+        {
+            m_oClient.Dispose();
         }
     }
 }

@@ -105,21 +105,11 @@ namespace Calbevia.Tests
         public void HubCallsReachTheConnectedClients()
         {
             using (var oServer = new AcmServer())
-            using (var oClient = new HttpClient())
+            using (var oEvents = oServer.Listen())
             {
-                var oResponse = oClient.GetAsync(oServer.BaseAddress + "/ACMServer/signalr", HttpCompletionOption.ResponseHeadersRead).Result;
-                Assert.Equal("text/event-stream", oResponse.Content.Headers.ContentType.MediaType);
-                var oReader = new StreamReader(oResponse.Content.ReadAsStreamAsync().Result);
-                Assert.Equal(": connected", oReader.ReadLine());
-
                 GlobalHost.ConnectionManager.GetHubContext<SystemsControllerEventsHub>().Clients.All.OnStatesChanged(Guid.Empty, new[] { "Locked" });
 
-                var oLine = Task.Run(() => { string s; while ((s = oReader.ReadLine()) != null && !s.StartsWith("data: ")) { } return s; });
-                Assert.True(oLine.Wait(10000));
-                var oMessage = JObject.Parse(oLine.Result.Substring(6));
-                Assert.Equal("SystemEvents", (string)oMessage["H"]);
-                Assert.Equal("OnStatesChanged", (string)oMessage["M"]);
-                Assert.Equal("Locked", (string)oMessage["A"][1][0]);
+                Assert.Equal("Locked", (string)oEvents.Next("OnStatesChanged")[1][0]);
             }
         }
 
@@ -156,13 +146,15 @@ namespace Calbevia.Tests
                 using (var oServer = new AcmServer())
                 {
                     oServer.Get("CalbeviaACMTest", null);
+                    Assert.False((bool)oServer.Post($"plugins/{AcmServer.DemoPluginId}/ValidateProperties", oServer.Token(), new[] { new { Key = "Doors", Value = "" } })["isValid"]);
                 }
                 Assert.Contains(oTarget.Logs, l => l.Contains("HTTP Request") && l.Contains("/ACMServer/CalbeviaACMTest"));
                 Assert.Contains(oTarget.Logs, l => l.Contains("HTTP Response") && l.Contains("Status Code       : OK"));
+                Assert.Contains(oTarget.Logs, l => l.Contains("HTTP Request") && l.Contains("HTTP Method       : POST"));
             }
             finally
             {
-                NLog.LogManager.Configuration = null;
+                NLog.LogManager.Configuration = new NLog.Config.LoggingConfiguration();
             }
         }
 

@@ -84,7 +84,10 @@ namespace Microsoft.Owin
         }
 
         public string Method => m_oRequest.HttpMethod;
-        public Uri Uri => m_oRequest.Url;
+        /// <summary>
+        /// The URI as the client sent it, still escaped (the listener's Url is unescaped)
+        /// </summary>
+        public Uri Uri => new Uri(m_oRequest.Url, m_oRequest.RawUrl);
         public string PathBase { get; }
         public string Path { get; }
         public System.Collections.Specialized.NameValueCollection Headers => m_oRequest.Headers;

@@ -29,6 +29,8 @@ namespace Owin
                         oRequest.Content.Headers.TryAddWithoutValidation(strName, astrValues);
                     }
                 }
+                // the body is buffered first, as the Web API OWIN adapter does by default, so that handlers may read it too
+                await oRequest.Content.LoadIntoBufferAsync();
                 oRequest.Properties["MS_OwinContext"] = oContext;
                 oRequest.Properties[HttpPropertyKeys.RequestContextKey] = new HttpRequestContext
                 {
