@@ -9,6 +9,8 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Calbevia.ACMServer;
+using Calbevia.ACMServer.Plugins;
+using System.Reflection;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -166,6 +168,16 @@ namespace Calbevia.Tests
             var strId = CreateSystem(strToken, strDoors);
             Post($"systems/{strId}/Init", strToken, FetchConfiguration(strToken, strId, oEvents));
             return strId;
+        }
+
+        /// <summary>
+        /// The system object that the module's plugin manager holds
+        /// </summary>
+        public ACMSSystem PluginSystem(string strId)
+        {
+            var oManager = typeof(VideoOSACMServer).GetProperty("PluginManager", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            var aoContainers = (IEnumerable<System.Composition.Export<IACMSPluginContainer>>)oManager.GetType().GetProperty("ACMPlugins").GetValue(oManager);
+            return aoContainers.SelectMany(c => c.Value.PluginsById.Values).Select(p => p.SystemsById[Guid.Parse(strId)]).Single();
         }
 
         public HubEvents Listen() => new HubEvents(BaseAddress);

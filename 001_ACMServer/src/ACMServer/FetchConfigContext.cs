@@ -238,6 +238,7 @@ namespace Calbevia.ACMServer
             allElements.AddRange(config.EventTypes);
             allElements.AddRange(config.UnitTypes);
             allElements.AddRange(config.Units);
+            allElements.RemoveAll(element => element == null);
 
             ACMSServerType serverType = null;
             ACMSServer server = null;
