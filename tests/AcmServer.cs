@@ -122,16 +122,15 @@ namespace Calbevia.Tests
             return Client.SendAsync(oRequest).Result;
         }
 
-        public JToken Get(string strPath, string strToken)
-        {
-            var oResponse = Send(HttpMethod.Get, strPath, strToken);
-            Assert.Equal(HttpStatusCode.OK, oResponse.StatusCode);
-            return JToken.Parse(oResponse.Content.ReadAsStringAsync().Result);
-        }
+        public JToken Get(string strPath, string strToken) => Answer(Send(HttpMethod.Get, strPath, strToken));
 
-        public JToken Post(string strPath, string strToken, object oBody)
+        public JToken Post(string strPath, string strToken, object oBody) => Answer(Send(HttpMethod.Post, strPath, strToken, oBody));
+
+        /// <summary>
+        /// The JSON of an OK answer; null for an empty one
+        /// </summary>
+        private static JToken Answer(HttpResponseMessage oResponse)
         {
-            var oResponse = Send(HttpMethod.Post, strPath, strToken, oBody);
             Assert.Equal(HttpStatusCode.OK, oResponse.StatusCode);
             var strBody = oResponse.Content.ReadAsStringAsync().Result;
             return strBody.Length == 0 ? null : JToken.Parse(strBody);

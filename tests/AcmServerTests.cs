@@ -4,7 +4,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Threading;
-using System.Threading.Tasks;
 using Calbevia.ACMServer.Controllers;
 using Calbevia.ACMServer.Settings;
 using Microsoft.AspNet.SignalR;

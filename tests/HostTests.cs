@@ -98,10 +98,9 @@ namespace Calbevia.Tests
             Directory.CreateDirectory(strFolder);
             try
             {
-                var oParameters = new System.CodeDom.Compiler.CompilerParameters(new[] { "System.dll", "System.ServiceProcess.dll", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Calbevia.DotNet.dll"), Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "System.Composition.AttributedModel.dll") }, Path.Combine(strFolder, "Untrusted.Service.dll"));
-                var oResults = new Microsoft.CSharp.CSharpCodeProvider().CompileAssemblyFromSource(oParameters,
-                    "[Calbevia.DotNet.WindowsServiceHost.WindowsServiceHostInfo(\"1.0.0.0\", \"Untrusted.Service\", \"Untrusted\", Calbevia.DotNet.WindowsServiceHost.WindowsServiceHostServiceStartMode.Manual, \"Untrusted\", new string[] { \"Untrusted\" })] public class UntrustedService : Calbevia.DotNet.WindowsServiceHost.WindowsServiceHostStartableBase { }");
-                Assert.False(oResults.Errors.HasErrors, string.Join("; ", oResults.Errors.Cast<System.CodeDom.Compiler.CompilerError>().Select(e => e.ErrorText)));
+                Compiler.Compile(
+                    "[Calbevia.DotNet.WindowsServiceHost.WindowsServiceHostInfo(\"1.0.0.0\", \"Untrusted.Service\", \"Untrusted\", Calbevia.DotNet.WindowsServiceHost.WindowsServiceHostServiceStartMode.Manual, \"Untrusted\", new string[] { \"Untrusted\" })] public class UntrustedService : Calbevia.DotNet.WindowsServiceHost.WindowsServiceHostStartableBase { }",
+                    Path.Combine(strFolder, "Untrusted.Service.dll"), null, "System.dll", "System.ServiceProcess.dll", "Calbevia.DotNet.dll", "System.Composition.AttributedModel.dll");
 
                 var strOutput = Melnera.Run("-c -l");
 

@@ -172,11 +172,8 @@ namespace Calbevia.Tests
         /// </summary>
         private static void Compile(string strName, string strKeyFile, string strFolder)
         {
-            var astrReferences = new[] { "System.dll", "System.Core.dll", "VideoOS.ACMServer.dll", "System.Composition.AttributedModel.dll" }.Select(r => File.Exists(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, r)) ? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, r) : r).ToArray();
-            var oParameters = new System.CodeDom.Compiler.CompilerParameters(astrReferences, Path.Combine(strFolder, strName + "Plugin.dll")) { CompilerOptions = $"-keyfile:\"{strKeyFile}\"" };
-            var oResults = new Microsoft.CSharp.CSharpCodeProvider().CompileAssemblyFromSource(oParameters,
-                $"using System; using System.Collections.Generic; using Calbevia.ACMServer.Plugins; [ACMSPluginInfo(\"1.0.0.0\", \"{strName}\", \"Tests\", \"{Guid.NewGuid()}\")] public class {strName}Container : IACMSPluginContainer {{ public ACMSPluginDefinition PluginDefinition {{ get {{ return new ACMSPluginDefinition(); }} }} public IDictionary<Guid, ACMSPlugin> PluginsById {{ get {{ return new Dictionary<Guid, ACMSPlugin>(); }} }} public void Initialize(string[] baseAddresses) {{ }} public void Shutdown() {{ }} }}");
-            Assert.False(oResults.Errors.HasErrors, string.Join("; ", oResults.Errors.Cast<System.CodeDom.Compiler.CompilerError>().Select(e => e.ErrorText)));
+            Compiler.Compile($"using System; using System.Collections.Generic; using Calbevia.ACMServer.Plugins; [ACMSPluginInfo(\"1.0.0.0\", \"{strName}\", \"Tests\", \"{Guid.NewGuid()}\")] public class {strName}Container : IACMSPluginContainer {{ public ACMSPluginDefinition PluginDefinition {{ get {{ return new ACMSPluginDefinition(); }} }} public IDictionary<Guid, ACMSPlugin> PluginsById {{ get {{ return new Dictionary<Guid, ACMSPlugin>(); }} }} public void Initialize(string[] baseAddresses) {{ }} public void Shutdown() {{ }} }}",
+                Path.Combine(strFolder, strName + "Plugin.dll"), strKeyFile, "System.dll", "System.Core.dll", "VideoOS.ACMServer.dll", "System.Composition.AttributedModel.dll");
         }
     }
 }
