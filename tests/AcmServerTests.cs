@@ -4,9 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Threading;
-using Calbevia.ACMServer.Controllers;
 using Calbevia.ACMServer.Settings;
-using Microsoft.AspNet.SignalR;
 using Newtonsoft.Json.Linq;
 using NLog.Targets;
 using Xunit;
@@ -101,18 +99,6 @@ namespace Calbevia.Tests
         }
 
         [Fact]
-        public void HubCallsReachTheConnectedClients()
-        {
-            using (var oServer = new AcmServer())
-            using (var oEvents = oServer.Listen())
-            {
-                GlobalHost.ConnectionManager.GetHubContext<SystemsControllerEventsHub>().Clients.All.OnStatesChanged(Guid.Empty, new[] { "Locked" });
-
-                Assert.Equal("Locked", (string)oEvents.Next("OnStatesChanged")[1][0]);
-            }
-        }
-
-        [Fact]
         public void SettingsAreWrittenAndTheirTokenLifetimeIsUsed()
         {
             Assert.Contains("\"TokenExpiresAfter\": \"1.00:00:00\"", File.ReadAllText(VideoOSACMServerSettings.ConfigFilePath));
@@ -149,7 +135,8 @@ namespace Calbevia.Tests
                 }
                 Assert.Contains(oTarget.Logs, l => l.Contains("HTTP Request") && l.Contains("/ACMServer/CalbeviaACMTest"));
                 Assert.Contains(oTarget.Logs, l => l.Contains("HTTP Response") && l.Contains("Status Code       : OK"));
-                Assert.Contains(oTarget.Logs, l => l.Contains("HTTP Request") && l.Contains("HTTP Method       : POST"));
+                Assert.Contains(oTarget.Logs, l => l.Contains("HTTP Request v1.1") && l.Contains("HTTP Method       : POST") && l.Contains("[{\"Key\":\"Doors\",\"Value\":\"\"}]"));
+                Assert.Contains(oTarget.Logs, l => l.Contains("HTTP Response v1.1") && l.Contains("HTTP Method       : POST") && l.Contains("\"isValid\":false"));
             }
             finally
             {

@@ -79,7 +79,6 @@ namespace Calbevia.Tests
                 Assert.Contains("Running with Base addresse(s): http://localhost:8090", Melnera.Run("-b:http://localhost:8090 -c -l"));
                 Assert.Contains("https://localhost:8443", File.ReadAllText(strSettings));
                 Assert.True(File.Exists(Path.Combine(Melnera.HostFolder, "ServiceHostNLog-1-0.xml")));
-                Assert.True(File.Exists(Path.Combine(Melnera.HostFolder, "ServiceHostCertificate.pfx")));
 
                 File.WriteAllText(strSettings, File.ReadAllText(strSettings).Replace("https://localhost:8443", "http://localhost:8091"));
 

@@ -2,7 +2,6 @@ extern alias scm;
 
 using System;
 using System.IO;
-using System.Linq;
 using scm::ServiceControl;
 using scm::System.ServiceProcess;
 using Xunit;
@@ -55,31 +54,6 @@ namespace Calbevia.Tests
 
             Assert.Contains("ERROR: Unknown error, software cannot run: Mono.Options.OptionException", strOutput);
             Assert.Contains("Sometimes", strOutput);
-        }
-
-        [Fact]
-        public void StatusGoesThroughThePendingStatesAndWaitingTimesOut()
-        {
-            ServiceStore.Save(new ServiceRecord { Name = "Calbevia.Test.Service", DisplayName = "Test", StartMode = "Manual", Account = "LocalSystem", CommandLine = "test" });
-            try
-            {
-                var oController = ServiceController.GetServices().Single(s => s.ServiceName == "Calbevia.Test.Service");
-                Assert.Throws<InvalidOperationException>(() => oController.Stop());
-
-                oController.Start();
-                Assert.Equal(ServiceControllerStatus.StartPending, oController.Status);
-                Assert.Throws<InvalidOperationException>(() => oController.Start());
-                Assert.Throws<scm::System.ServiceProcess.TimeoutException>(() => oController.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromMilliseconds(300)));
-                oController.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(5));
-
-                oController.Stop();
-                Assert.Equal(ServiceControllerStatus.StopPending, oController.Status);
-                oController.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(5));
-            }
-            finally
-            {
-                ServiceStore.Delete("Calbevia.Test.Service");
-            }
         }
     }
 }

@@ -19,7 +19,7 @@ namespace Owin
             var oInvoker = new HttpMessageInvoker(new HttpServer(oConfiguration), true);
             return app.Use(async (oContext, fnNext) =>
             {
-                var oRequest = new HttpRequestMessage(new HttpMethod(oContext.Request.Method), oContext.Request.Uri);
+                var oRequest = new HttpRequestMessage(new HttpMethod(oContext.Request.Method), oContext.Request.Uri) { Version = oContext.ListenerContext.Request.ProtocolVersion };
                 oRequest.Content = new StreamContent(oContext.Request.Body);
                 foreach (string strName in oContext.Request.Headers)
                 {

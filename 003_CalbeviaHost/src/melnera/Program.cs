@@ -111,7 +111,7 @@ namespace Calbevia.Host
                 Console.WriteLine(new string('-', 79));
                 Console.WriteLine(@"Hardware ID file was created under: {0}", strHardwareIdFile);
                 Console.WriteLine(@"Please submit this file to your software provider to obtain a valid license");
-                Console.WriteLine(@"The resulting melnera.lic file that you will receive must be placed in the same folder.");
+                Console.WriteLine(@"The resulting milhost.lic file that you will receive must be placed in the same folder.");
 
                 using (StreamWriter writer = File.CreateText(strHardwareIdFile))
                 {

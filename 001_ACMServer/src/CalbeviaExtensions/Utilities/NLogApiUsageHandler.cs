@@ -268,7 +268,7 @@ namespace Calbevia.DotNet.WebApi
                 {
                     apiLogInfo.RequestBodyContent = task.Result;
                     return apiLogInfo;
-                });
+                }).Wait();
             }
             else
             {
@@ -298,7 +298,7 @@ namespace Calbevia.DotNet.WebApi
                 {
                     info.ResponseBodyContent = task.Result;
                     return info;
-                });
+                }).Wait();
             }
             else
             {
