@@ -10,6 +10,7 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using Calbevia.ACMServer;
 using Calbevia.ACMServer.Plugins;
+using Calbevia.ACMServer.Settings;
 using System.Reflection;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -42,11 +43,28 @@ namespace Calbevia.Tests
 
         public const string DemoPluginId = "f8614c77-e537-4222-9a5a-55c2c99ef3c8";
 
+        public const string UserName = "operator";
+
+        public const string Password = "secret";
+
+        /// <summary>
+        /// A port that melnera's start has bound its certificate to, as it does for each https base address
+        /// </summary>
+        private static readonly Lazy<int> s_nHttpsPort = new Lazy<int>(() =>
+        {
+            var nPort = FreePort();
+            Melnera.Run($"-b:https://localhost:{nPort} -c -l");
+            return nPort;
+        });
+
         private readonly VideoOSACMServer m_oServer = new VideoOSACMServer();
 
-        public AcmServer(string strScheme = "http", int nPort = 0)
+        public AcmServer(string strScheme = "https", int nPort = 0)
         {
-            BaseAddress = $"{strScheme}://localhost:{(nPort == 0 ? FreePort() : nPort)}";
+            BaseAddress = $"{strScheme}://localhost:{(nPort != 0 ? nPort : strScheme == "https" ? s_nHttpsPort.Value : FreePort())}";
+            // the account that the administrator gives in the module's settings
+            VideoOSACMServerSettings.Current.TokenSettings.UserName = UserName;
+            VideoOSACMServerSettings.Current.TokenSettings.Password = Password;
             Copy(Path.Combine(RepositoryFolder, "stubs", "DemoAcmServerPlugin", "bin", "Debug", "DemoAcmServerPlugin.dll"), DemoFolder);
             var oConsole = Console.Out;
             var oOutput = new StringWriter();
@@ -60,9 +78,7 @@ namespace Calbevia.Tests
                 Console.SetOut(oConsole);
             }
             StartOutput = oOutput.ToString();
-            // the host's certificate is self-signed
-            var oHandler = new HttpClientHandler { ServerCertificateCustomValidationCallback = (m, c, ch, e) => true };
-            Client = new HttpClient(oHandler) { BaseAddress = new Uri(BaseAddress + "/ACMServer/") };
+            Client = new HttpClient(TrustingHandler()) { BaseAddress = new Uri(BaseAddress + "/ACMServer/") };
         }
 
         public string BaseAddress { get; }
@@ -92,6 +108,11 @@ namespace Calbevia.Tests
             File.Copy(strFile, strTarget);
         }
 
+        /// <summary>
+        /// The host's certificate is self-signed
+        /// </summary>
+        public static HttpClientHandler TrustingHandler() => new HttpClientHandler { ServerCertificateCustomValidationCallback = (m, c, ch, e) => true };
+
         public static int FreePort()
         {
             var oListener = new TcpListener(IPAddress.Loopback, 0);
@@ -101,9 +122,11 @@ namespace Calbevia.Tests
             return nPort;
         }
 
-        public string Token(string strUserName = "u")
+        public HttpResponseMessage RequestToken(string strUserName = UserName, string strPassword = Password) => Client.PostAsync("token", new FormUrlEncodedContent(new Dictionary<string, string> { ["grant_type"] = "password", ["username"] = strUserName, ["password"] = strPassword })).Result;
+
+        public string Token()
         {
-            var oResponse = Client.PostAsync("token", new FormUrlEncodedContent(new Dictionary<string, string> { ["grant_type"] = "password", ["username"] = strUserName, ["password"] = "p" })).Result;
+            var oResponse = RequestToken();
             Assert.Equal(HttpStatusCode.OK, oResponse.StatusCode);
             return (string)JObject.Parse(oResponse.Content.ReadAsStringAsync().Result)["access_token"];
         }
@@ -193,7 +216,7 @@ namespace Calbevia.Tests
     /// </summary>
     internal sealed class HubEvents : IDisposable
     {
-        private readonly HttpClient m_oClient = new HttpClient();
+        private readonly HttpClient m_oClient = new HttpClient(AcmServer.TrustingHandler());
         private readonly BlockingCollection<JObject> m_aoMessages = new BlockingCollection<JObject>();
 
         public HubEvents(string strBaseAddress)

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -24,25 +25,31 @@ namespace Calbevia.Tests
                 Assert.Contains($"Server module address        : {strBase}/ACMServer", oServer.StartOutput);
                 Assert.True(Directory.Exists(Path.Combine(AcmServer.ServiceFolder, "Plugins")));
             }
-            using (var oClient = new HttpClient())
+            using (var oClient = new HttpClient(AcmServer.TrustingHandler()))
             {
                 Assert.ThrowsAny<Exception>(() => oClient.GetAsync(strBase + "/ACMServer/CalbeviaACMTest").Result);
             }
         }
 
         [Fact]
-        public void TokenIsIssuedForAUserNameAndRefusedWithout()
+        public void TokenIsIssuedOverHttpsForTheSettingsAccountAndRefusedOtherwise()
         {
             using (var oServer = new AcmServer())
             {
-                Assert.False(string.IsNullOrEmpty(oServer.Token("operator")));
+                Assert.False(string.IsNullOrEmpty(oServer.Token()));
 
-                var oRefused = oServer.Client.PostAsync("token", new StringContent("grant_type=password&username=&password=p", System.Text.Encoding.UTF8, "application/x-www-form-urlencoded")).Result;
-                Assert.Equal(HttpStatusCode.BadRequest, oRefused.StatusCode);
-                Assert.Equal("invalid_grant", (string)JObject.Parse(oRefused.Content.ReadAsStringAsync().Result)["error"]);
+                foreach (var oRefused in new[] { oServer.RequestToken(string.Empty), oServer.RequestToken(strPassword: "wrong"), oServer.RequestToken("intruder") })
+                {
+                    Assert.Equal(HttpStatusCode.BadRequest, oRefused.StatusCode);
+                    Assert.Equal("invalid_grant", (string)JObject.Parse(oRefused.Content.ReadAsStringAsync().Result)["error"]);
+                }
 
                 var oOtherGrant = oServer.Client.PostAsync("token", new StringContent("grant_type=client_credentials", System.Text.Encoding.UTF8, "application/x-www-form-urlencoded")).Result;
                 Assert.Equal(HttpStatusCode.BadRequest, oOtherGrant.StatusCode);
+            }
+            using (var oServer = new AcmServer("http"))
+            {
+                Assert.Equal(HttpStatusCode.NotFound, oServer.RequestToken().StatusCode);
             }
         }
 
@@ -95,6 +102,10 @@ namespace Calbevia.Tests
                 Assert.Equal(HttpStatusCode.OK, oResponse.StatusCode);
                 Assert.Equal("http://client.example", oResponse.Headers.GetValues("Access-Control-Allow-Origin").Single());
                 Assert.Equal("GET", oResponse.Headers.GetValues("Access-Control-Allow-Methods").Single());
+
+                var oTokenRequest = new HttpRequestMessage(HttpMethod.Post, "token") { Content = new FormUrlEncodedContent(new[] { new KeyValuePair<string, string>("grant_type", "password") }) };
+                oTokenRequest.Headers.Add("Origin", "http://client.example");
+                Assert.Equal("http://client.example", oServer.Client.SendAsync(oTokenRequest).Result.Headers.GetValues("Access-Control-Allow-Origin").Single());
             }
         }
 

@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Security.Claims;
+using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Owin;
 
@@ -127,6 +128,7 @@ namespace Microsoft.Owin.Hosting
             private readonly HttpListener m_oListener = new HttpListener();
             private readonly global::Owin.AppBuilder m_oApp;
             private readonly List<string> m_astrPathBases;
+            private int m_nRequestsInProgress;
 
             public Server(global::Owin.AppBuilder oApp, IEnumerable<string> astrUrls)
             {
@@ -153,6 +155,7 @@ namespace Microsoft.Owin.Hosting
                     {
                         return;
                     }
+                    Interlocked.Increment(ref m_nRequestsInProgress);
                     _ = Task.Run(() => Handle(oContext));
                 }
             }
@@ -161,6 +164,8 @@ namespace Microsoft.Owin.Hosting
             {
                 var strPath = oListenerContext.Request.Url.AbsolutePath;
                 var strPathBase = m_astrPathBases.Where(b => strPath.StartsWith(b, StringComparison.OrdinalIgnoreCase)).OrderByDescending(b => b.Length).FirstOrDefault() ?? string.Empty;
+                // Mono's listener hangs in Close on an idle https connection kept alive: each connection serves one request
+                oListenerContext.Response.KeepAlive = false;
                 try
                 {
                     await m_oApp.Invoke(new OwinContext(oListenerContext, strPathBase)).ConfigureAwait(false);
@@ -182,11 +187,14 @@ namespace Microsoft.Owin.Hosting
                 catch (Exception)
                 {
                 }
+                Interlocked.Decrement(ref m_nRequestsInProgress);
             }
 
             public void Dispose()
             {
                 Microsoft.AspNet.SignalR.GlobalHost.ConnectionManager.CloseAll();
+                // Mono's listener throws in Close on an https response still being written: the closed event streams end first
+                SpinWait.SpinUntil(() => Volatile.Read(ref m_nRequestsInProgress) == 0, TimeSpan.FromSeconds(5));
                 m_oListener.Close();
             }
         }

@@ -141,13 +141,14 @@ namespace Owin
     public static class SecurityAppBuilderExtensions
     {
         /// <summary>
-        /// Answers the resource-owner password grant at the token endpoint
+        /// Answers the resource-owner password grant at the token endpoint; an http request passes on unless AllowInsecureHttp
         /// </summary>
         public static IAppBuilder UseOAuthAuthorizationServer(this IAppBuilder app, OAuthAuthorizationServerOptions oOptions)
         {
             return app.Use(async (oContext, fnNext) =>
             {
-                if (!string.Equals(oContext.Request.Path, oOptions.TokenEndpointPath.Value, StringComparison.OrdinalIgnoreCase) || oContext.Request.Method != "POST")
+                if (!string.Equals(oContext.Request.Path, oOptions.TokenEndpointPath.Value, StringComparison.OrdinalIgnoreCase) || oContext.Request.Method != "POST"
+                    || (!oOptions.AllowInsecureHttp && oContext.Request.Uri.Scheme != Uri.UriSchemeHttps))
                 {
                     await fnNext();
                     return;

@@ -93,7 +93,7 @@ namespace Calbevia.ACMServer
         {
             var oAuthServerOptions = new OAuthAuthorizationServerOptions()
             {
-                AllowInsecureHttp = true,
+                AllowInsecureHttp = false,
                 TokenEndpointPath = new Microsoft.Owin.PathString("/token"),
                 AccessTokenExpireTimeSpan = VideoOSACMServerSettings.Current.TokenSettings.TokenExpiresAfter,
                 Provider = new SimpleAuthorizationServerProvider()
@@ -143,9 +143,9 @@ namespace Calbevia.ACMServer
 
         public void Configuration(IAppBuilder appBuilder)
         {
+            appBuilder.UseCors(Microsoft.Owin.Cors.CorsOptions.AllowAll);
             ConfigureOAuth(appBuilder);
             ConfigureSignalR(appBuilder);
-            appBuilder.UseCors(Microsoft.Owin.Cors.CorsOptions.AllowAll);
             ConfigureWebAPI(appBuilder);
         }
 

@@ -1,11 +1,12 @@
 using System.Security.Claims;
 using System.Threading.Tasks;
 using Microsoft.Owin.Security.OAuth;
+using Calbevia.ACMServer.Settings;
 
 namespace Calbevia.ACMServer.Identity
 {
     /// <summary>
-    /// Resource-owner password grant. The ACM Server has no user store: the token is issued for the user name given.
+    /// Resource-owner password grant: the token is issued for the user name and password of the settings' AccessTokenSettings.
     /// </summary>
     public class SimpleAuthorizationServerProvider : OAuthAuthorizationServerProvider
     {
@@ -17,9 +18,10 @@ namespace Calbevia.ACMServer.Identity
 
         public override Task GrantResourceOwnerCredentials(OAuthGrantResourceOwnerCredentialsContext context)
         {
-            if (string.IsNullOrEmpty(context.UserName))
+            var tokenSettings = VideoOSACMServerSettings.Current.TokenSettings;
+            if (string.IsNullOrEmpty(context.UserName) || context.UserName != tokenSettings.UserName || context.Password != tokenSettings.Password)
             {
-                context.SetError("invalid_grant", "The user name is missing.");
+                context.SetError("invalid_grant", "The user name or password is incorrect.");
                 return Task.CompletedTask;
             }
             var identity = new ClaimsIdentity(context.Options.AuthenticationType);

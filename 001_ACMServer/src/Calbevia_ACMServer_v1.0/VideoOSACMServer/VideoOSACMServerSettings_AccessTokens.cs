@@ -29,5 +29,31 @@ namespace Calbevia.ACMServer.Settings
                 FirePropertyChanged(nameof(TokenExpiresAfter));
             }
         }
+
+        private string m_strUserName = string.Empty;
+
+        [Description("The user name that a client gives to get an authorization token. No token is issued while it is empty")]
+        public string UserName
+        {
+            get { return m_strUserName; }
+            set
+            {
+                m_strUserName = value;
+                FirePropertyChanged(nameof(UserName));
+            }
+        }
+
+        private string m_strPassword = string.Empty;
+
+        [Description("The password that goes with the UserName")]
+        public string Password
+        {
+            get { return m_strPassword; }
+            set
+            {
+                m_strPassword = value;
+                FirePropertyChanged(nameof(Password));
+            }
+        }
     }
 }
