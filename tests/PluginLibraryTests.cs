@@ -134,6 +134,7 @@ namespace Calbevia.Tests
             {
                 oCache.InitializeAsync(strFile).Wait();
                 Assert.Equal(new[] { "Alarm" }, oCache.GetStateIdsAsync("door").Result);
+                Assert.Empty(oCache.GetStateIdsAsync("reader").Result);
                 Assert.Empty(oCache.GetStateIdsAsync("gate").Result);
             }
             File.Delete(strFile);

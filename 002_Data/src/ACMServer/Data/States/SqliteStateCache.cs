@@ -12,7 +12,7 @@ namespace VideoOS.ACMServer.Plugin.States
     public sealed class SqliteStateCache : IDisposable
     {
         private SQLiteConnection _sqliteConnection;
-        private ReaderWriterLockSlim _rwLock = new ReaderWriterLockSlim();
+        private SemaphoreSlim _lock = new SemaphoreSlim(1, 1);
 
         public SqliteStateCache()
         {
@@ -36,20 +36,20 @@ namespace VideoOS.ACMServer.Plugin.States
             };
             _sqliteConnection = new SQLiteConnection(connectionSettings.ToString());
 
-            _rwLock.EnterWriteLock();
+            _lock.Wait();
             try
             {
                 await SQLCreateTables();
             }
             finally
             {
-                _rwLock.ExitWriteLock();
+                _lock.Release();
             }
         }
 
         public async Task<int> DeleteOldUnits(DateTime olderThan)
         {
-            _rwLock.EnterWriteLock();
+            _lock.Wait();
             try
             {
                 await SQLCreateTables();
@@ -59,7 +59,7 @@ namespace VideoOS.ACMServer.Plugin.States
             }
             finally
             {
-                _rwLock.ExitWriteLock();
+                _lock.Release();
             }
         }
 
@@ -67,7 +67,7 @@ namespace VideoOS.ACMServer.Plugin.States
         {
             bool hasChanged = false;
 
-            _rwLock.EnterWriteLock();
+            _lock.Wait();
             try
             {
                 await SQLCreateTables();
@@ -98,7 +98,7 @@ namespace VideoOS.ACMServer.Plugin.States
             }
             finally
             {
-                _rwLock.ExitWriteLock();
+                _lock.Release();
             }
 
             return hasChanged;
@@ -111,14 +111,14 @@ namespace VideoOS.ACMServer.Plugin.States
                 return Enumerable.Empty<string>();
             }
 
-            _rwLock.EnterReadLock();
+            _lock.Wait();
             try
             {
                 return await PrivateGetStateIdsAsync(unitId);
             }
             finally
             {
-                _rwLock.ExitReadLock();
+                _lock.Release();
             }
         }
 
@@ -141,7 +141,7 @@ namespace VideoOS.ACMServer.Plugin.States
                                 StateId TEXT NOT NULL,
                                 PRIMARY KEY (UnitId, StateId),
                                 FOREIGN KEY (UnitId) 
-                                    REFERENCES Unit (Id) 
+                                    REFERENCES Units (Id) 
                                         ON DELETE CASCADE 
                                         ON UPDATE NO ACTION
                             ) WITHOUT ROWID;");
@@ -167,7 +167,7 @@ WHERE NOT EXISTS (SELECT 1 FROM States WHERE UnitId = @UnitId AND StateId = @Sta
                     new { UnitId = unitId, StateId = stateId }) > 0);
 
         private async Task<int> SQLDeleteUnitsOlderThanAsync(double olderThan) 
-            => await _sqliteConnection.ExecuteAsync("DELETE FROM Units WHERE LastUpdatedUnixTime < @OlderThan;", new { OlderThan = olderThan });
+            => await _sqliteConnection.ExecuteAsync("DELETE FROM Units WHERE LastUpdatedUnixTime < @OlderThan; DELETE FROM States WHERE UnitId NOT IN (SELECT Id FROM Units);", new { OlderThan = olderThan });
 
         private async Task<bool> SQLDeleteUnknownStateIds(string unitId, IEnumerable<string> knownStateIds)
                 => (await _sqliteConnection.ExecuteAsync("DELETE FROM States WHERE UnitId = @UnitId AND StateId NOT IN @StateIds;", new { UnitId = unitId, StateIds = knownStateIds }) > 0);

@@ -64,7 +64,7 @@ namespace VideoOS.ACMServer.Plugin.States
                             ci => ci.Key,
                             ci => new CacheItem
                             {
-                                StateIds = ci.Value.StateIds,
+                                StateIds = ci.Value.StateIds.ToList(),
                                 LastUpdated = ci.Value.LastUpdated
                             });
                     }
@@ -277,7 +277,7 @@ namespace VideoOS.ACMServer.Plugin.States
 
                     try
                     {
-                        var sqliteStateIds = ((await _sqlCache.GetStateIdsAsync(unitId)))?.ToList();
+                        var sqliteStateIds = _sqlCache.GetStateIdsAsync(unitId).GetAwaiter().GetResult()?.ToList();
                         if (sqliteStateIds == null)
                         {
                             sqliteStateIds = new List<string>();
@@ -315,7 +315,7 @@ namespace VideoOS.ACMServer.Plugin.States
 
                 try
                 {
-                    await _sqlCache.DeleteOldUnits(olderThan);
+                    _sqlCache.DeleteOldUnits(olderThan).GetAwaiter().GetResult();
                 }
                 catch (Exception ex)
                 {
