@@ -94,6 +94,18 @@ namespace Calbevia.Tests
                 Assert.False(fnItem("Stop ACM Server service").Enabled);
                 Assert.False(fnItem("Restart ACM Server service").Enabled);
                 oNotifyIcon.Dispose();
+
+                var strPlugins = Path.Combine(AcmServer.ServiceFolder, "Plugins");
+                Directory.Move(strPlugins, strPlugins + ".away");
+                try
+                {
+                    var oViewWithoutPlugins = new ViewManager();
+                    ((NotifyIcon)typeof(ViewManager).GetField("_notifyIcon", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(oViewWithoutPlugins)).Dispose();
+                }
+                finally
+                {
+                    Directory.Move(strPlugins + ".away", strPlugins);
+                }
             }
             finally
             {

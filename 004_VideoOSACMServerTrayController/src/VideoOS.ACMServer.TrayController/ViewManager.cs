@@ -61,7 +61,8 @@ namespace VideoOS.ACMServer.TrayController
             allPluginFolderPaths.Clear();
             allPluginMenuItems.Clear();
             String PluginName;
-            String[] allPlugins = Directory.GetDirectories(Path.Combine(ProgramDataFolder, "VideoOS", "ServiceHost", "Services", "VideoOSACMServerService", "Plugins"), "*AcmServerPlugin");
+            String pluginsFolderPath = Path.Combine(ProgramDataFolder, "VideoOS", "ServiceHost", "Services", "VideoOSACMServerService", "Plugins");
+            String[] allPlugins = Directory.Exists(pluginsFolderPath) ? Directory.GetDirectories(pluginsFolderPath, "*AcmServerPlugin") : new String[0];
             foreach (string dirPath in allPlugins)
             {
                 PluginName= Path.GetFileName(dirPath);
