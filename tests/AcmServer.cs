@@ -22,7 +22,7 @@ namespace Calbevia.Tests
     /// </summary>
     internal sealed class AcmServer : IDisposable
     {
-        public static string ModuleBuildFolder => Path.Combine(RepositoryFolder, "001_ACMServer", "bin", "Debug");
+        public static string ModuleBuildFolder => Path.Combine(RepositoryFolder, "Calbevia.ACMServer", "bin", "Debug");
 
         public static string RepositoryFolder
         {
