@@ -10,7 +10,7 @@ namespace VideoOS.ACMServer.TrayController
 {
     public class ACMServiceManager
     {
-        private const string CONTROLLER_NAME = "VideoOS.ACMServer";
+        private const string SERVICE_NAME = "VideoOS.ACMServer";
         private const string TIMEOUT_FILENAME = "TimeOut.txt";
 
         public string Version
@@ -99,7 +99,7 @@ namespace VideoOS.ACMServer.TrayController
 
         private ServiceController GetController()
         {
-            var serviceController = ServiceController.GetServices().Where(service => service.ServiceName.Equals(CONTROLLER_NAME)).FirstOrDefault();
+            var serviceController = ServiceController.GetServices().Where(service => service.ServiceName.Equals(SERVICE_NAME)).FirstOrDefault();
             if (serviceController == null)
             {
                 Application.Exit();

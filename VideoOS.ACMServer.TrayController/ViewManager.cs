@@ -47,7 +47,7 @@ namespace VideoOS.ACMServer.TrayController
                 Icon = GetCurrentIcon(),
                 Visible = true,
             };
-            _notifyIcon.ContextMenuStrip.Opening += this.ContextMenuStrip;
+            _notifyIcon.ContextMenuStrip.Opening += this.ContextMenuStripOpening;
             _notifyIcon.MouseUp += NotifyIconOnMouse;
             FindAllPlugins();
         }
@@ -177,10 +177,10 @@ namespace VideoOS.ACMServer.TrayController
             {
                 foreach (var file in OpenFileDialog.FileNames)
                 {
-                    var ElrevexLogViewer = new PreviewLogsWindow(file);
-                    ElrevexLogViewer.Closing += (arg1, arg2) => ElrevexLogViewer = null;
-                    ElrevexLogViewer.WindowStartupLocation = System.Windows.WindowStartupLocation.CenterScreen;
-                    ElrevexLogViewer.Show();
+                    var LogViewer = new PreviewLogsWindow(file);
+                    LogViewer.Closing += (arg1, arg2) => LogViewer = null;
+                    LogViewer.WindowStartupLocation = System.Windows.WindowStartupLocation.CenterScreen;
+                    LogViewer.Show();
                 }
             }
         }
@@ -239,7 +239,7 @@ namespace VideoOS.ACMServer.TrayController
             }
             _statusToolStripItem.Text = "Status: " + _acmServiceManager.ServiceStatus().ToString();
         }
-        private void ContextMenuStrip(object sender, CancelEventArgs e)
+        private void ContextMenuStripOpening(object sender, CancelEventArgs e)
         {
             try
             {

@@ -43,8 +43,7 @@ namespace VideoOS.ACMServer.TrayController.LogWindow
         {
             get
             {
-                object[] args = new object[] { Path.GetFileName(FilePath) };
-                return string.Format(CultureInfo.CurrentCulture, "Preview File {0}", args);
+                return string.Format(CultureInfo.CurrentCulture, "Preview File {0}", Path.GetFileName(FilePath));
             }
         }
 

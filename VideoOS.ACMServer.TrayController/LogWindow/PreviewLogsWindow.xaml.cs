@@ -20,12 +20,12 @@ namespace VideoOS.ACMServer.TrayController.LogWindow
             new PreviewLogsWindow(dirInfo.EnumerateFiles().Select(f => f.Name).FirstOrDefault());
         }
       
-        public PreviewLogsWindow(string directoryPath)
+        public PreviewLogsWindow(string filePath)
         {
             InitializeComponent();
-            LogDirectory directory = new LogDirectory(new DirectoryInfo(directoryPath));            
+            LogDirectory directory = new LogDirectory(new DirectoryInfo(filePath));            
             ViewModel = new PreviewLogsViewModel(directory, this);
-            ViewModel.StartLogFetching(directoryPath);       
+            ViewModel.StartLogFetching(filePath);       
             DataContext = ViewModel;
         }
 

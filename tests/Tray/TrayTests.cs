@@ -73,7 +73,7 @@ namespace Calbevia.Tests
             {
                 var oView = new ViewManager();
                 var oNotifyIcon = (NotifyIcon)typeof(ViewManager).GetField("_notifyIcon", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(oView);
-                typeof(ViewManager).GetMethod("ContextMenuStrip", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(oView, new object[] { null, new CancelEventArgs() });
+                typeof(ViewManager).GetMethod("ContextMenuStripOpening", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(oView, new object[] { null, new CancelEventArgs() });
                 Func<string, ToolStripItem> fnItem = s => oNotifyIcon.ContextMenuStrip.Items.Cast<ToolStripItem>().Single(i => i.Text == s);
 
                 Assert.NotNull(oNotifyIcon.Icon);
