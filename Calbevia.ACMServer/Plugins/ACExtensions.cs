@@ -18,10 +18,10 @@ namespace Calbevia.ACMServer.Plugins
         public static T GetPropertyValue<T>(this IEnumerable<ACMSProperty> properties, string propertyKey)
         {
             T ret = default(T);
-            var reader = properties?.Where(p => Equals(p.Key, propertyKey))?.FirstOrDefault()?.Value;
-            if (reader != null)
+            var value = properties?.Where(p => Equals(p.Key, propertyKey))?.FirstOrDefault()?.Value;
+            if (value != null)
             {
-                ret = (T)System.ComponentModel.TypeDescriptor.GetConverter(typeof(T)).ConvertFromString(null, System.Globalization.CultureInfo.InvariantCulture, reader);
+                ret = (T)System.ComponentModel.TypeDescriptor.GetConverter(typeof(T)).ConvertFromString(null, System.Globalization.CultureInfo.InvariantCulture, value);
             }
             return ret;
         }

@@ -17,7 +17,7 @@ using Calbevia.ACMServer.Settings;
 
 namespace Calbevia.ACMServer.Plugins
 {
-    #region ACMServiceContainer  implementation
+    #region ACMPluginsManager implementation
     /// <summary>
     /// Discovers the ACMS plugin assemblies, loads them into a MEF container and exposes the plugin factories and plugin instances.
     /// The container imports are satisfied by calling MEF SatisfyImports on this instance.
@@ -113,9 +113,9 @@ namespace Calbevia.ACMServer.Plugins
                         byte[] key = null;
                         using (MemoryStream ms = new MemoryStream())
                         {
-                            using (var str = asm.GetManifestResourceStream(s))
+                            using (var resourceStream = asm.GetManifestResourceStream(s))
                             {
-                                str.CopyTo(ms);
+                                resourceStream.CopyTo(ms);
                                 ms.Seek(0, System.IO.SeekOrigin.Begin);
                             }
                             key = ms.ToArray();

@@ -11,7 +11,7 @@ namespace Calbevia.ACMServer.Plugins
     public static class ACMSSystemEvents
     {
         /// <summary>
-        /// Logger private memberi.
+        /// Logger private member.
         /// </summary>
         private static ILog _logger = LogManager.GetCurrentClassLogger();
 

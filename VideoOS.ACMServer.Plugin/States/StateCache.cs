@@ -223,10 +223,10 @@ namespace VideoOS.ACMServer.Plugin.States
                     {
                         var cacheItem = _memoryCache[unitId];
                         var old = cacheItem.StateIds;
-                        var newParent = old.Except(removedStateIds);
-                        var updated = newParent.Union(addedStateIds).ToList();
+                        var remaining = old.Except(removedStateIds);
+                        var updated = remaining.Union(addedStateIds).ToList();
 
-                        hasChanged =  old.Count != newParent.Count() || old.Count != updated.Count;
+                        hasChanged =  old.Count != remaining.Count() || old.Count != updated.Count;
                         cacheItem.StateIds = updated;
                         cacheItem.LastUpdated = timestamp;
                         if (completeStateIds != null)
