@@ -43,7 +43,6 @@ namespace Calbevia.Host
             }
             catch (Exception oEx)
             {
-                oEx.ToString();
                 Console.WriteLine(oEx.ToString());
             }
             finally
@@ -65,23 +64,23 @@ namespace Calbevia.Host
             var strUserAccountPwd = string.Empty;
             var strLogFile = $"{Assembly.GetExecutingAssembly().GetName(false).Name}.Install.log";
             var eStartMode = System.ServiceProcess.ServiceStartMode.Automatic;
-            var eSvcGrpFilter = @"All";
+            var strSvcGrpFilter = @"All";
             var fListServices = false;
 
             var oOptionSet = new OptionSet()
-                .Add(@"?", @"Lists all available command line options", h => fHelp = (h != null) ? true : false)
-                .Add(@"hid", @"Create the hardware id file for this machine", h => fGetHardwareId = (h != null) ? true : false)
+                .Add(@"?", @"Lists all available command line options", h => fHelp = h != null)
+                .Add(@"hid", @"Create the hardware id file for this machine", h => fGetHardwareId = h != null)
                 .Add(@"usr:", @"Specify the service account", u => strUserAccount = u)
                 .Add(@"pwd:", @"Specify the service account password", p => strUserAccountPwd = p)
-                .Add(@"i", @"Install the services", i => { fRunInstaller = true; fInstall = (i != null) ? true : false; })
-                .Add(@"u", @"Uninstall the services", u => { fRunInstaller = true; fInstall = (u == null) ? true : false; })
-                .Add(@"c", @"Run the services in console mode", c => fRunInConsoleMode = (c != null) ? true : false)
-                .Add(@"start", @"Start the services", s => { fStartStop = true; fStart = s != null ? true : false; })
-                .Add(@"stop", @"Stop the services", s => { fStartStop = true; fStart = s == null ? true : false; })
+                .Add(@"i", @"Install the services", i => { fRunInstaller = true; fInstall = i != null; })
+                .Add(@"u", @"Uninstall the services", u => { fRunInstaller = true; fInstall = u == null; })
+                .Add(@"c", @"Run the services in console mode", c => fRunInConsoleMode = c != null)
+                .Add(@"start", @"Start the services", s => { fStartStop = true; fStart = s != null; })
+                .Add(@"stop", @"Stop the services", s => { fStartStop = true; fStart = s == null; })
                 .Add(@"instlog:", @"Specify install log", l => strLogFile = l)
-                .Add(@"l", @"Lists all available services in this host", l => fListServices = (l != null) ? true : false)
+                .Add(@"l", @"Lists all available services in this host", l => fListServices = l != null)
                 .Add(@"mode:", $@"Determine services startup mode (Options are: {string.Join(", ", Enum.GetNames(typeof(System.ServiceProcess.ServiceStartMode)))})", (System.ServiceProcess.ServiceStartMode m) => eStartMode = m)
-                .Add(@"sg:", @"Specify the service group (Default value is: All)", e => eSvcGrpFilter = e);
+                .Add(@"sg:", @"Specify the service group (Default value is: All)", e => strSvcGrpFilter = e);
 
             oOptionSet.Parse(args);
 
@@ -130,21 +129,21 @@ namespace Calbevia.Host
             else
             {
                 Console.WriteLine(new string('-', 79));
-                Console.WriteLine(@"Running Service Group        : {0}", eSvcGrpFilter.ToString());
+                Console.WriteLine(@"Running Service Group        : {0}", strSvcGrpFilter);
 
-                Logger.Info(@"Running Service Group        : {0}", eSvcGrpFilter.ToString());
+                Logger.Info(@"Running Service Group        : {0}", strSvcGrpFilter);
 
-                var f = @"Running with Base addresse(s): ";
-                var n = new string(' ', f.Length);
+                var strLabel = @"Running with Base addresse(s): ";
+                var strIndent = new string(' ', strLabel.Length);
 
                 for (int i = 0; i < astrBaseAddresses.Count; i++)
                 {
-                    var s = astrBaseAddresses[i];
-                    var t = i == 0 ? f : n;
+                    var strAddress = astrBaseAddresses[i];
+                    var strPrefix = i == 0 ? strLabel : strIndent;
 
-                    Console.WriteLine(@"{0}{1}", t, s);
+                    Console.WriteLine(@"{0}{1}", strPrefix, strAddress);
 
-                    Logger.Info(@"{0}{1}", t, s);
+                    Logger.Info(@"{0}{1}", strPrefix, strAddress);
                 }
 
                 LicenseHelpers.PrintLicense();
@@ -170,7 +169,7 @@ namespace Calbevia.Host
 
                 if (fRunInstaller)
                 {
-                    Discovered.InstallServices(ServicesToRun.Cast<IWindowsServiceHostInfo>(), fInstall, strLogFile, eSvcGrpFilter, WindowsServiceHostHelpers.GetServicesBaseAddresses(astrBaseAddresses, true), strUserAccount, strUserAccountPwd, eStartMode, Assembly.GetExecutingAssembly().Location);
+                    Discovered.InstallServices(ServicesToRun.Cast<IWindowsServiceHostInfo>(), fInstall, strLogFile, strSvcGrpFilter, WindowsServiceHostHelpers.GetServicesBaseAddresses(astrBaseAddresses, true), strUserAccount, strUserAccountPwd, eStartMode, Assembly.GetExecutingAssembly().Location);
                 }
 
                 if (fStartStop)
@@ -456,7 +455,7 @@ namespace Calbevia.Host
 
         private static WindowsServicesManager Discovered { set; get; }
 
-        public static void InitializeWindowsServiceHost(IEnumerable<string> astrBaseAddresses, string eSvcGrpFilter, IEnumerable<Tuple<string, bool>> astrLookIntoTheseFoldersForServices, IEnumerable<string> astrLookIntoTheseFoldersForMissingAssemblies, string strEmbeddedKeyResourcesPrefix = EmbeddedKeyResourcesPrefix)
+        public static void InitializeWindowsServiceHost(IEnumerable<string> astrBaseAddresses, string strSvcGrpFilter, IEnumerable<Tuple<string, bool>> astrLookIntoTheseFoldersForServices, IEnumerable<string> astrLookIntoTheseFoldersForMissingAssemblies, string strEmbeddedKeyResourcesPrefix = EmbeddedKeyResourcesPrefix)
         {
             Discovered = new WindowsServicesManager().DiscoverServiceFactories((c) => c, astrLookIntoTheseFoldersForServices, astrLookIntoTheseFoldersForMissingAssemblies, strEmbeddedKeyResourcesPrefix, ServiceHostSettings.NLogAsmScannerConfigFilePath);
 
@@ -466,7 +465,7 @@ namespace Calbevia.Host
 
             #endregion
 
-            ServicesToRun = Discovered.GetServicesByGroup(eSvcGrpFilter, theHost);
+            ServicesToRun = Discovered.GetServicesByGroup(strSvcGrpFilter, theHost);
         }
 
         internal static ServiceBase[] ServicesToRun = null;
@@ -495,11 +494,11 @@ namespace Calbevia.Host
             try
             {
                 var fRunInConsoleMode = false;
-                var eSvcGrpFilter = @"All";
+                var strSvcGrpFilter = @"All";
                 var astrBaseAddresses = new List<string>();
 
-                new OptionSet().Add(@"sg:", string.Empty, e => eSvcGrpFilter = e)
-                                .Add(@"c", @"Run the services in console mode", c => fRunInConsoleMode = (c != null) ? true : false)
+                new OptionSet().Add(@"sg:", string.Empty, e => strSvcGrpFilter = e)
+                                .Add(@"c", @"Run the services in console mode", c => fRunInConsoleMode = c != null)
                                 .Add(@"b:", string.Empty, (b) => astrBaseAddresses.Add(b))
                                 .Parse(args);
 
@@ -536,7 +535,7 @@ namespace Calbevia.Host
 
                 InitializeSSL(astrBaseAddresses);
 
-                InitializeWindowsServiceHost(astrBaseAddresses, eSvcGrpFilter, ServiceHostSettings.Current.Hosting.ServiceModuleResolvePaths, ServiceHostSettings.Current.Hosting.AssemblyResolvePaths);
+                InitializeWindowsServiceHost(astrBaseAddresses, strSvcGrpFilter, ServiceHostSettings.Current.Hosting.ServiceModuleResolvePaths, ServiceHostSettings.Current.Hosting.AssemblyResolvePaths);
                 
                 #endregion
 

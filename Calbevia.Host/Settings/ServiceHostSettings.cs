@@ -133,12 +133,9 @@ namespace Calbevia.Host.Settings
         {
             get
             {
-                string appLocalPath = null;
-
                 string executingAssemblyPath = new Uri(Assembly.GetExecutingAssembly().GetName().CodeBase).LocalPath;
-                appLocalPath = Path.GetDirectoryName(executingAssemblyPath);
 
-                return appLocalPath;
+                return Path.GetDirectoryName(executingAssemblyPath);
             }
         }
 
