@@ -17,7 +17,7 @@ namespace Calbevia.ACMServer
     /// </summary>
     class OwinWebApiStartup
     {
-        private System.Type valuesControllerType = typeof(PluginDefinitionsController);
+        private System.Type pluginDefinitionsControllerType = typeof(PluginDefinitionsController);
 
         private static Microsoft.Data.Edm.IEdmModel GetModel()
         {
@@ -124,8 +124,8 @@ namespace Calbevia.ACMServer
                 defaults: new { id = System.Web.Http.RouteParameter.Optional }
             );
 
-            var jsonSettings = webApiconfig.Formatters.OfType<System.Net.Http.Formatting.JsonMediaTypeFormatter>().First();
-            jsonSettings.SerializerSettings.ContractResolver = new CamelCasePropertyNamesContractResolver();//Camel case format return value
+            var jsonFormatter = webApiconfig.Formatters.OfType<System.Net.Http.Formatting.JsonMediaTypeFormatter>().First();
+            jsonFormatter.SerializerSettings.ContractResolver = new CamelCasePropertyNamesContractResolver();//Camel case format return value
 
             appBuilder.UseWebApi(webApiconfig);
 

@@ -22,8 +22,8 @@ namespace VideoOS.ACMServer.TrayController
         {
             using (Process process = new Process())
             {
-                string processName = System.Reflection.Assembly.GetEntryAssembly().Location;
-                process.StartInfo.FileName = processName;
+                string entryAssemblyPath = System.Reflection.Assembly.GetEntryAssembly().Location;
+                process.StartInfo.FileName = entryAssemblyPath;
                 process.StartInfo.Arguments = command;
                 process.StartInfo.UseShellExecute = true;
                 process.StartInfo.Verb = "runas";
