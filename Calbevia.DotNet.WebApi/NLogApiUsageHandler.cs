@@ -36,7 +36,7 @@ namespace Calbevia.DotNet.WebApi
                 baseTask = baseTask.ContinueWith(
                     responseMsg =>
                     {
-                        var responseLoggingInfo = ExtractLoggingInfoFromResponse(requestLoggingInfo, responseMsg.Result);
+                        var responseLoggingInfo = ExtractLoggingInfoFromResponse(requestLoggingInfo, responseMsg.GetAwaiter().GetResult());
                         LogResponseInfo(responseLoggingInfo);
 
                         return responseMsg.Result;

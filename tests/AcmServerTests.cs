@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Threading;
+using System.Threading.Tasks;
 using Calbevia.ACMServer.Settings;
 using Newtonsoft.Json.Linq;
 using NLog.Targets;
@@ -128,7 +129,19 @@ namespace Calbevia.Tests
             finally
             {
                 VideoOSACMServerSettings.Current.TokenSettings.TokenExpiresAfter = TimeSpan.FromDays(1);
+                using (File.Open(VideoOSACMServerSettings.ConfigFilePath, FileMode.Open, FileAccess.Read, FileShare.None))
+                {
+                    Assert.Throws<IOException>(() => VideoOSACMServerSettings.Save());
+                }
                 VideoOSACMServerSettings.Save();
+            }
+        }
+
+        private class FailingHandler : HttpMessageHandler
+        {
+            protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+            {
+                return Task.FromException<HttpResponseMessage>(new InvalidOperationException("The controller failed"));
             }
         }
 
@@ -148,6 +161,11 @@ namespace Calbevia.Tests
                 Assert.Contains(oTarget.Logs, l => l.Contains("HTTP Response") && l.Contains("Status Code       : OK"));
                 Assert.Contains(oTarget.Logs, l => l.Contains("HTTP Request v1.1") && l.Contains("HTTP Method       : POST") && l.Contains("[{\"Key\":\"Doors\",\"Value\":\"\"}]"));
                 Assert.Contains(oTarget.Logs, l => l.Contains("HTTP Response v1.1") && l.Contains("HTTP Method       : POST") && l.Contains("\"isValid\":false"));
+
+                using (var oInvoker = new HttpMessageInvoker(new Calbevia.DotNet.WebApi.NLogApiUsageHandler { InnerHandler = new FailingHandler() }))
+                {
+                    Assert.Throws<InvalidOperationException>(() => oInvoker.SendAsync(new HttpRequestMessage(HttpMethod.Get, "http://localhost/ACMServer/plugins"), CancellationToken.None).GetAwaiter().GetResult());
+                }
             }
             finally
             {

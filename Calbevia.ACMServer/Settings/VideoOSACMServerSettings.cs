@@ -263,6 +263,7 @@ namespace Calbevia.ACMServer.Settings
             catch (Exception ex)
             {
                 Console.WriteLine("Error in WriteJsonConfig: {0}", ex.ToString());
+                throw;
             }
         }
         #endregion
