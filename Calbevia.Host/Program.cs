@@ -566,6 +566,7 @@ namespace Calbevia.Host
                     {
                         Console.WriteLine(@"This command line interface requires elevation to run.");
                         Logger.Error(@"This command line interface requires elevation to run.");
+                        return;
                     }
 
                     ConsoleMain(astrBaseAddresses, args);

@@ -39,6 +39,10 @@ namespace Calbevia.Tests
             Assert.Contains("License Status               : InvalidSignature", strOutput);
             Assert.Contains("Services available in this host:", strOutput);
             Assert.DoesNotContain("(Licensed)", strOutput);
+
+            var strUnelevated = Melnera.RunUnelevated("-c -l");
+            Assert.Contains("This command line interface requires elevation to run.", strUnelevated);
+            Assert.DoesNotContain("Services available in this host:", strUnelevated);
         }
 
         [Fact]
@@ -83,6 +87,9 @@ namespace Calbevia.Tests
                 File.WriteAllText(strSettings, File.ReadAllText(strSettings).Replace("https://localhost:8443", "http://localhost:8091"));
 
                 Assert.Contains("Running with Base addresse(s): http://localhost:8091", Melnera.Run("-c -l"));
+
+                File.WriteAllText(strSettings, File.ReadAllText(strSettings).Replace("\"1.0\"", "\"2.0\""));
+                Assert.Contains("Running with Base addresse(s): https://localhost:8443", Melnera.Run("-c -l"));
             }
             finally
             {

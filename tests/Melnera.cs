@@ -18,7 +18,20 @@ namespace Calbevia.Tests
 
         public static string Run(string strArguments, params (string Name, string Value)[] aEnvironment)
         {
-            var oStart = new ProcessStartInfo("mono", $"\"{Exe}\" {strArguments}") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardInput = true };
+            return Start("mono", $"\"{Exe}\" {strArguments}", aEnvironment);
+        }
+
+        /// <summary>
+        /// Runs melnera.exe as the user nobody, who may still read and write every file as root does
+        /// </summary>
+        public static string RunUnelevated(string strArguments)
+        {
+            return Start("setpriv", $"--reuid=65534 --regid=65534 --clear-groups --inh-caps=+dac_override --ambient-caps=+dac_override mono \"{Exe}\" {strArguments}");
+        }
+
+        private static string Start(string strFile, string strArguments, params (string Name, string Value)[] aEnvironment)
+        {
+            var oStart = new ProcessStartInfo(strFile, strArguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardInput = true };
             foreach (var (strName, strValue) in aEnvironment)
             {
                 oStart.EnvironmentVariables[strName] = strValue;

@@ -323,6 +323,7 @@ namespace Calbevia.Host.Settings
             catch (Exception e)
             {
                 Console.WriteLine("Error in ReadJsonConfig: {0}", e.ToString());
+                ServiceHostSettings.SetDefaults();
             }
         }
 
@@ -352,6 +353,7 @@ namespace Calbevia.Host.Settings
             catch (Exception e)
             {
                 Console.WriteLine("Error in WriteJsonConfig: {0}", e.ToString());
+                throw;
             }
         }
 
