@@ -37,7 +37,7 @@ namespace VideoOS.ACMServer.TrayController
                 {
                     var timeout = TimeSpan.FromMilliseconds(GetTimeout());
                     serviceController.Start();
-                    serviceController.WaitForStatus(ServiceControllerStatus.StartPending, timeout);
+                    serviceController.WaitForStatus(ServiceControllerStatus.Running, timeout);
                 }
                 catch (Exception ex)
                 {
@@ -61,7 +61,7 @@ namespace VideoOS.ACMServer.TrayController
                 {
                     var timeout = TimeSpan.FromMilliseconds(GetTimeout());
                     serviceController.Stop();
-                    serviceController.WaitForStatus(ServiceControllerStatus.StopPending, timeout);
+                    serviceController.WaitForStatus(ServiceControllerStatus.Stopped, timeout);
                 }
                 catch (Exception ex)
                 {
@@ -81,8 +81,11 @@ namespace VideoOS.ACMServer.TrayController
                     var beforeStopTick = Environment.TickCount;
                     var totalTimeout = GetTimeout();
                     var stopTimeout = TimeSpan.FromMilliseconds(totalTimeout);
-                    serviceController.Stop();
-                    serviceController.WaitForStatus(ServiceControllerStatus.Stopped, stopTimeout);
+                    if (serviceController.Status != ServiceControllerStatus.Stopped)
+                    {
+                        serviceController.Stop();
+                        serviceController.WaitForStatus(ServiceControllerStatus.Stopped, stopTimeout);
+                    }
                     var afterStopTick = Environment.TickCount;
                     var startTimeout = TimeSpan.FromMilliseconds(totalTimeout - (afterStopTick - beforeStopTick));
                     serviceController.Start();
@@ -116,7 +119,10 @@ namespace VideoOS.ACMServer.TrayController
                 {
                     using (var sr = File.OpenText(TIMEOUT_FILENAME))
                     {
-                        int.TryParse(sr.ReadLine(), out timeout);
+                        if (int.TryParse(sr.ReadLine(), out int fileTimeout))
+                        {
+                            timeout = fileTimeout;
+                        }
                     }
                 }
             }

@@ -1,7 +1,10 @@
 using System;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
+
+[assembly: Guid("924df10c-d617-4b59-83d9-88f73730021f")]
 
 namespace VideoOS.ACMServer.TrayController
 {
@@ -31,7 +34,7 @@ namespace VideoOS.ACMServer.TrayController
                 else
                 {
                     bool created;
-                    string appGuid = Assembly.GetExecutingAssembly().GetType().GUID.ToString();
+                    string appGuid = Assembly.GetExecutingAssembly().GetCustomAttribute<GuidAttribute>().Value;
                     using (new Mutex(false, appGuid, out created))
                     {
                         if (!created)

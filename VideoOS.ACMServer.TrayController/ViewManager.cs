@@ -94,7 +94,9 @@ namespace VideoOS.ACMServer.TrayController
         private void Timer_Tick(object sender, EventArgs e)
         {
             _acmServiceManager.Refresh();
+            var previousIcon = _notifyIcon.Icon;
             _notifyIcon.Icon = GetCurrentIcon();
+            previousIcon?.Dispose();
             EnableDisableStartStopItems();
             Console.WriteLine("Checked server status, it is: " + _acmServiceManager.ServiceStatus().ToString());
         }
@@ -271,7 +273,12 @@ namespace VideoOS.ACMServer.TrayController
                 _notifyIcon.ContextMenuStrip.Items[1].Enabled = false;
                 EnableDisableStartStopItems();
             }
-            catch(Exception ex) { Console.WriteLine(ex.Message); }
+            catch(Exception ex)
+            {
+                Console.WriteLine(ex.Message);
+                e.Cancel = true;
+                MessageBox.Show(ex.Message, @"An Error Has Occured", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            }
         }
     }
 }

@@ -48,7 +48,7 @@ namespace VideoOS.ACMServer.TrayController.LogWindow
 
         public void StopObserving()
         {
-            if (FileSystemWatcher.EnableRaisingEvents)
+            if (FileSystemWatcher != null && FileSystemWatcher.EnableRaisingEvents)
             {
                 FileSystemWatcher.Created -= TargetDirectoryModified;
                 FileSystemWatcher.Deleted -= TargetDirectoryModified;
@@ -80,7 +80,7 @@ namespace VideoOS.ACMServer.TrayController.LogWindow
                 StopObserving();
                 LogHelper.Dispose();
                 LogHelper = null;
-                FileSystemWatcher.Dispose();
+                FileSystemWatcher?.Dispose();
                 FileSystemWatcher = null;
                 Disposed = true;
             }

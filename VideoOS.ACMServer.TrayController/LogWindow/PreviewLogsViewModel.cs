@@ -55,7 +55,6 @@ namespace VideoOS.ACMServer.TrayController.LogWindow
             Timer = new DispatcherTimer();
             Timer.Interval = TimeSpan.FromSeconds(1);
             Timer.Tick += TimerCallback;
-            Timer.Tick += TimerCallback;
             FilePath = path;
             OnPropertyChanged("PreviewLogsWindowTitle");
             TargetFileChanged();
@@ -132,8 +131,11 @@ namespace VideoOS.ACMServer.TrayController.LogWindow
 
                 CloseCommand = null;
     
-                Timer.Stop();
-                Timer.Tick -= TimerCallback;
+                if (Timer != null)
+                {
+                    Timer.Stop();
+                    Timer.Tick -= TimerCallback;
+                }
 
                 LogHelper.Dispose();
                 LogHelper = null;

@@ -15,9 +15,8 @@ namespace VideoOS.ACMServer.TrayController.LogWindow
 
         //for unit test
         public PreviewLogsWindow()
+            : this(new DirectoryInfo(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData) + @"\VideoOS\ServiceHost\Services\VideoOSACMServerService\logs").EnumerateFiles().Select(f => f.FullName).FirstOrDefault())
         {
-            DirectoryInfo dirInfo = new DirectoryInfo(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData) + @"\VideoOS\ServiceHost\Services\VideoOSACMServerService\logs");
-            new PreviewLogsWindow(dirInfo.EnumerateFiles().Select(f => f.Name).FirstOrDefault());
         }
       
         public PreviewLogsWindow(string filePath)

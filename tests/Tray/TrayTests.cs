@@ -36,21 +36,25 @@ namespace Calbevia.Tests
         public void ServiceCommandsChangeTheServiceStatus()
         {
             Install(ServiceControllerStatus.Stopped);
+            File.WriteAllText("TimeOut.txt", string.Empty);
             try
             {
                 Assert.True(RunTray("-startservice").WaitForExit(60000));
-                Assert.Equal(ServiceControllerStatus.StartPending, ServiceStore.Get(ServiceName).Status);
-                System.Threading.Thread.Sleep(1200);
+                Assert.Equal(ServiceControllerStatus.Running, ServiceStore.Get(ServiceName).Status);
 
                 Assert.True(RunTray("-restartservice").WaitForExit(60000));
                 Assert.Equal(ServiceControllerStatus.Running, ServiceStore.Get(ServiceName).Status);
 
                 Assert.True(RunTray("-stopservice").WaitForExit(60000));
-                Assert.Equal(ServiceControllerStatus.StopPending, ServiceStore.Get(ServiceName).Status);
+                Assert.Equal(ServiceControllerStatus.Stopped, ServiceStore.Get(ServiceName).Status);
+
+                Assert.True(RunTray("-restartservice").WaitForExit(60000));
+                Assert.Equal(ServiceControllerStatus.Running, ServiceStore.Get(ServiceName).Status);
             }
             finally
             {
                 ServiceStore.Delete(ServiceName);
+                File.Delete("TimeOut.txt");
             }
         }
 
@@ -141,6 +145,8 @@ namespace Calbevia.Tests
                 Assert.Equal("old 10", astrCombined.First());
                 Assert.Equal("new 29", astrCombined.Last());
                 Assert.Equal(100, oHelper.CombineLogLines(astrCombined, Enumerable.Range(0, 150).Select(i => "many " + i).ToList()).Count);
+
+                new LogDirectoryObserver(new LogDirectory(oFolder)).Dispose();
             }
             finally
             {
