@@ -103,6 +103,8 @@ namespace Calbevia.Tests
             var dtNow = DateTime.UtcNow;
             using (var oCache = new StateCache())
             {
+                Assert.True(oCache.SetStateIds("lock", new[] { "Locked" }, dtNow));
+                Thread.Sleep(500);
                 oCache.InitializeAsync(strFile).Wait();
 
                 Assert.True(oCache.SetStateIds("door", new[] { "Closed", "Locked" }, dtNow));
@@ -121,8 +123,9 @@ namespace Calbevia.Tests
 
                 var oStored = new SqliteStateCache();
                 oStored.InitializeAsync(strFile).Wait();
-                SpinWait.SpinUntil(() => oStored.GetStateIdsAsync("door").Result.SequenceEqual(new[] { "Alarm" }) && oStored.GetStateIdsAsync("reader").Result.Any(), 15000);
+                SpinWait.SpinUntil(() => oStored.GetStateIdsAsync("door").Result.SequenceEqual(new[] { "Alarm" }) && oStored.GetStateIdsAsync("reader").Result.Any() && oStored.GetStateIdsAsync("lock").Result.Any(), 15000);
                 Assert.Equal(new[] { "Alarm" }, oStored.GetStateIdsAsync("door").Result);
+                Assert.Equal(new[] { "Locked" }, oStored.GetStateIdsAsync("lock").Result);
 
                 oCache.DeleteOldUnits(dtNow.AddHours(-1)).Wait();
                 Assert.Equal(DateTime.MinValue, oCache.GetLastUpdated("reader"));

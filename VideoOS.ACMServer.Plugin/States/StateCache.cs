@@ -46,6 +46,9 @@ namespace VideoOS.ACMServer.Plugin.States
                 _sqlUpdateThreadCancellation.Cancel();
                 _sqlUpdateThread.Join(TimeSpan.FromSeconds(10));
             }
+            _sqlCache.Dispose();
+            _rwLock.Dispose();
+            _sqlUpdateThreadCancellation.Dispose();
         }
 
         private async void SqlUpdateThreadFunction()
@@ -85,6 +88,7 @@ namespace VideoOS.ACMServer.Plugin.States
                             catch (Exception ex)
                             {
                                 Logger.Warn(ex, $"An exception occurred while persisting unit state for '{updatedItem.Key}' in sqlite database.");
+                                updatedItem.Value.LastUpdated = DateTime.MinValue;
                             }
                         }
                     }
